@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace LinqToXmlWpf;
+
+public partial class App : Application
+{
+}
