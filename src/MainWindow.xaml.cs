@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Globalization;
+using System.Text;
 
 namespace LinqToXmlWpf;
 
@@ -105,24 +106,24 @@ public partial class MainWindow : Window
 
     private void btnKurstWalut_Click(object sender, RoutedEventArgs e)
     {
-        string adresUrl = "https://www.nbp.pl/kursy/xml/LastA.xml";
+        string adresUrl = "https://static.nbp.pl/dane/kursy/xml/LastA.xml";
         // Blocks the UI thread until the download finishes, and any network or parse error escapes
         // the handler.
         using (HttpClient wwwClient = new())
         using (System.IO.Stream strWWW = wwwClient.GetStreamAsync(adresUrl).Result)
         {
-            var reader = new StreamReader(strWWW);
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            var reader = new StreamReader(strWWW, Encoding.GetEncoding("ISO-8859-2"));
             string strWWWContent = reader.ReadToEnd();
             XDocument doc = XDocument.Parse(strWWWContent);
             XElement[] pozycje = doc.Root.Elements("pozycja").ToArray();
 
             List<KursWaluty> kursyList = new List<KursWaluty>(pozycje.Length);
+            lbKursyWalut.Items.Clear();
 
             foreach (XElement pozycja in pozycje) {
                 KursWaluty kurs = parsujElementPozycja(pozycja);
                 kursyList.Add(kurs);
-                // Items are appended, so each click adds the whole table again below the earlier
-                // one.
                 lbKursyWalut.Items.Add(kurs.ToString());
             }
 
