@@ -104,39 +104,46 @@ public partial class MainWindow : Window
         return k;
     }
 
-    private void btnKurstWalut_Click(object sender, RoutedEventArgs e)
+    private async void btnKurstWalut_Click(object sender, RoutedEventArgs e)
     {
         string adresUrl = "https://static.nbp.pl/dane/kursy/xml/LastA.xml";
-        // Blocks the UI thread until the download finishes, and any network or parse error escapes
-        // the handler.
-        using (HttpClient wwwClient = new())
-        using (System.IO.Stream strWWW = wwwClient.GetStreamAsync(adresUrl).Result)
+        // The download is awaited, so the UI stays responsive; a network or parse error is shown
+        // in a message box instead of escaping the handler.
+        try
         {
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-            var reader = new StreamReader(strWWW, Encoding.GetEncoding("ISO-8859-2"));
-            string strWWWContent = reader.ReadToEnd();
-            XDocument doc = XDocument.Parse(strWWWContent);
-            XElement[] pozycje = doc.Root.Elements("pozycja").ToArray();
+            using (HttpClient wwwClient = new())
+            using (System.IO.Stream strWWW = await wwwClient.GetStreamAsync(adresUrl))
+            {
+                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+                var reader = new StreamReader(strWWW, Encoding.GetEncoding("ISO-8859-2"));
+                string strWWWContent = await reader.ReadToEndAsync();
+                XDocument doc = XDocument.Parse(strWWWContent);
+                XElement[] pozycje = doc.Root.Elements("pozycja").ToArray();
 
-            List<KursWaluty> kursyList = new List<KursWaluty>(pozycje.Length);
-            lbKursyWalut.Items.Clear();
+                List<KursWaluty> kursyList = new List<KursWaluty>(pozycje.Length);
+                lbKursyWalut.Items.Clear();
 
-            foreach (XElement pozycja in pozycje) {
-                KursWaluty kurs = parsujElementPozycja(pozycja);
-                kursyList.Add(kurs);
-                lbKursyWalut.Items.Add(kurs.ToString());
+                foreach (XElement pozycja in pozycje) {
+                    KursWaluty kurs = parsujElementPozycja(pozycja);
+                    kursyList.Add(kurs);
+                    lbKursyWalut.Items.Add(kurs.ToString());
+                }
+
+
+                // Deferred query: it is never enumerated, so nothing here is parsed or filtered.
+                var kursyLINQ = doc
+                    .Root
+                    .Elements("pozycja")
+                    .Cast<XElement>()
+                    .Select(element => new { element, kurs = parsujElementPozycja(element) })
+                    .Where(x => x.kurs.KursŚredni > 1)
+                    .Select(y => y.kurs.ToString());
+                return;
             }
-
-
-            // Deferred query: it is never enumerated, so nothing here is parsed or filtered.
-            var kursyLINQ = doc
-                .Root
-                .Elements("pozycja")
-                .Cast<XElement>()
-                .Select(element => new { element, kurs = parsujElementPozycja(element) })
-                .Where(x => x.kurs.KursŚredni > 1)
-                .Select(y => y.kurs.ToString());
-            return;
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message, "Kursy walut", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 }
