@@ -104,7 +104,7 @@ public partial class MainWindow : Window
         return k;
     }
 
-    private async void btnKurstWalut_Click(object sender, RoutedEventArgs e)
+    private async void btnKursyWalut_Click(object sender, RoutedEventArgs e)
     {
         string adresUrl = "https://static.nbp.pl/dane/kursy/xml/LastA.xml";
         // The download is awaited, so the UI stays responsive; a network or parse error is shown
