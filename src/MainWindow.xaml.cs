@@ -62,8 +62,7 @@ public partial class MainWindow : Window
             XDocument doc = XDocument.Load(xmlFilePath);
             // Any missing file, element or attribute, or a number that fails to parse, ends up in
             // the catch below, so a partly valid file falls back to the defaults as a whole.
-            string title = doc.Root.Attribute("tytuł").Value;
-            this.Title = title;
+            this.Title = doc.Root.Attribute("tytuł").Value;
             // Values are written and read with the pl-PL culture, which uses a comma as decimal
             // separator; changing the culture on only one side breaks parsing of saved files.
             this.Left = Double.Parse(doc.Root.Element("położenie").Element("X").Value, fp);
@@ -134,7 +133,6 @@ public partial class MainWindow : Window
                 var kursyLINQ = doc
                     .Root
                     .Elements("pozycja")
-                    .Cast<XElement>()
                     .Select(element => new { element, kurs = parsujElementPozycja(element) })
                     .Where(x => x.kurs.KursŚredni > 1)
                     .Select(y => y.kurs.ToString());
